@@ -16,7 +16,24 @@ namespace Instrument
         MultiMeter,
         ElectronicLoad,
         LCRMeter,
-        FrequencyCounter
+        FrequencyCounter,
+        // Instrument families that the program tells apart.
+        STATUS,
+        GENERIC,
+        QPX,
+        QL,
+        OPX,
+        PLPP,
+        PPM,
+        PPX,
+        KEL,
+        Handheld,
+        DCEL,
+        ACEL,
+        TGen,
+        QPM,
+        PSWIN,
+        TGIN
     }
 
     /// <summary>
@@ -103,9 +120,8 @@ namespace Instrument
             {
                 examples = value;
                 exampleList = new List<Example>();
-                // Assigning null skips parsing and leaves an empty list, but the same check does
-                // not cover a null value passed to XmlUnEscape by other code.
-                if(examples != "")
+                // Assigning null or an empty string skips parsing and leaves an empty list.
+                if(!string.IsNullOrEmpty(examples))
                 {
                     // The escaped text carries a literal backslash-n between examples and a
                     // literal backslash-t between command and description. For example,

@@ -41,7 +41,7 @@ namespace QualaLix.Model
                 InstName = "Not Connected",
                 InstFullname = "Not Connected",
                 PortName = "Not Connected",
-                InstType = InstrumentType.NONE,
+                InstType = InstrumentType.None,
                 InstSettings = new GenericInstrument()
             };
             channels = new ObservableCollection<Channel>();
@@ -243,7 +243,7 @@ namespace QualaLix.Model
         {
             // Connected depends only on the instrument type, not on the port, so raising Type also
             // refreshes it.
-            get { return Type != InstrumentType.NONE; }
+            get { return Type != InstrumentType.None; }
         }
         public bool IsPortOpen
         {
@@ -284,7 +284,7 @@ namespace QualaLix.Model
             {
                 switch (connectedPort.InstType)
                 {
-                    case InstrumentType.NONE:
+                    case InstrumentType.None:
                         return (SolidColorBrush)new BrushConverter().ConvertFrom("#ff303030");
                     case InstrumentType.STATUS:
                         return Brushes.Yellow;
@@ -1447,7 +1447,7 @@ namespace QualaLix.Model
             Port = "Not Connected";
             Name = "None";
             // Setting Type to NONE also raises Connected, which then reads false.
-            Type = InstrumentType.NONE;
+            Type = InstrumentType.None;
             connectedPort.PortType = PortType.Usb; ;
             // Assigning the settings runs UpdateInstrument, which rebuilds the channel list when
             // the channel count differs.
@@ -2000,7 +2000,7 @@ namespace QualaLix.Model
             {
                 switch (instrumentSettings.GetUnitsType)
                 {
-                    case GetUnitsType.Delimitted:
+                    case GetUnitsType.SplitBefore:
                         {
                             // The reply is expected as units, then the delimiter, then the value.
                             // Example: "VOLTS,12.5" with "," gives units "VOLTS" and value "12.5".
@@ -2013,7 +2013,7 @@ namespace QualaLix.Model
                             }
                         }
                         break;
-                    case GetUnitsType.EndString:
+                    case GetUnitsType.SplitAfter:
                         {
                             string[] vals = reply.Split(new string[] { instrumentSettings.GetUnitsDelimiter }, StringSplitOptions.RemoveEmptyEntries);
                             if (vals.Length >= 2)
@@ -2023,7 +2023,7 @@ namespace QualaLix.Model
                             }
                         }
                         break;
-                    case GetUnitsType.TrailingString:
+                    case GetUnitsType.After:
                         {
                             // Example: "12.5V" gives value "12.5" and units "V". This assumes the
                             // number comes first in the reply.
@@ -2589,12 +2589,12 @@ namespace QualaLix.Model
             // Other channels keep their own timing.
             if (repeat.Repeat())
             {
-                this.JumpToTime(channel, 0, Instrument.JumpChannels.ThisChannel);
+                this.JumpToTime(channel, 0, JumpChannels.ThisChannel);
                 DebugQueue.Instance.Add(DebugQueue.DiagDebugType.Debug, DebugQueue.DiagSource.Instrument, "RepeatSequence", string.Format("Repeat Sequence {0} Repeat No: {1} of {2} Step {3}", connectedPort.PortName, repeat.ActiveRepeatCount, repeat.RepeatCount, channel.CurrentSequenceStep));
             }
         }
 
-        private void JumpToTime(Channel channel, double jumpToTime_ms, Instrument.JumpChannels channelsAffected)
+        private void JumpToTime(Channel channel, double jumpToTime_ms, JumpChannels channelsAffected)
         {
             // Each list is repositioned with the same target time, so the primary events, the
             // secondary events and the cues stay in step after the jump.
@@ -2614,10 +2614,10 @@ namespace QualaLix.Model
 
             switch (channelsAffected)
             {
-                case Instrument.JumpChannels.ThisChannel:
+                case JumpChannels.ThisChannel:
                     channel.SequenceStartTime = appliedTime;
                     break;
-                case Instrument.JumpChannels.AllChannels:
+                case JumpChannels.AllChannels:
                     foreach (Channel ch in Channels)
                     {
                         ch.SequenceStartTime = appliedTime;
@@ -2986,7 +2986,7 @@ namespace QualaLix.Model
                                             {
                                                 first = false;
                                                 last = lastValue;
-                                                eventList.Add(new Instrument.StepEvent(currentOffset + time, channel.Number, channelOutputType,
+                                                eventList.Add(new StepEvent(currentOffset + time, channel.Number, channelOutputType,
                                                     (stepItem as SquareStep).GetPoint(time, 1000),
                                                     stepItem.SelectedCondition,
                                                     stepItem.SelectedAction, offset,
@@ -2995,7 +2995,7 @@ namespace QualaLix.Model
                                             else if (last != lastValue)
                                             {
                                                 last = lastValue;
-                                                eventList.Add(new Instrument.StepEvent(currentOffset + time, channel.Number, channelOutputType,
+                                                eventList.Add(new StepEvent(currentOffset + time, channel.Number, channelOutputType,
                                                     (stepItem as SquareStep).GetPoint(time, 1000),
                                                     stepItem.SelectedCondition,
                                                     stepItem.SelectedAction, offset,

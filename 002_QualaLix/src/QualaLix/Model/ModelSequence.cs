@@ -1744,7 +1744,7 @@ namespace QualaLix.Model
             this.selectedAction = selectedAction;
             this.jumpChannels = jumpChannels;
             // Logs every event at creation so each trigger rule can be traced.
-            DebugQueue.Instance.Add(DebugQueue.DiagDebugType.TRACE, DebugQueue.DiagSource.DEVICE, "NewStepEvent", string.Format("StepTime: {0} Channel: {1} MeasType: {2} Threshold: {3} Condition: {4} Action: {5} JumpToTime: {6} JumpChs {7}", stepTime, channelNumber, measurementType, threshold, selectedCondition, selectedAction, jumpToTime, this.jumpChannels));
+            DebugQueue.Instance.Add(DebugQueue.DiagDebugType.Debug, DebugQueue.DiagSource.Instrument, "NewStepEvent", string.Format("StepTime: {0} Channel: {1} MeasType: {2} Threshold: {3} Condition: {4} Action: {5} JumpToTime: {6} JumpChs {7}", stepTime, channelNumber, measurementType, threshold, selectedCondition, selectedAction, jumpToTime, this.jumpChannels));
         }
 
         #region Public Properties

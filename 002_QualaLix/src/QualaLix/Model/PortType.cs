@@ -10,5 +10,6 @@ namespace QualaLix.Model
         /// </summary>
         Usb = 0,
         Ethernet = 1,
+        None = 2,
     }
 }

@@ -22,13 +22,13 @@ namespace QualaLix.View
         {
             switch ((ChannelNumber)value)
             {
-                case ChannelNumber.Ch1: // Ch1
+                case ChannelNumber.Channel1: // Ch1
                     return new SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 175, 26));
-                case ChannelNumber.Ch2: // Ch2
+                case ChannelNumber.Channel2: // Ch2
                     return new SolidColorBrush(System.Windows.Media.Color.FromRgb(98, 187, 70));
-                case ChannelNumber.Ch3: // Ch3
+                case ChannelNumber.Channel3: // Ch3
                     return new SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 117, 188));
-                case ChannelNumber.Ch4: // Ch4
+                case ChannelNumber.Channel4: // Ch4
                     return new SolidColorBrush(System.Windows.Media.Color.FromRgb(228, 8, 126));
                 default: // None
                     return (Brushes.Gray);

@@ -1336,7 +1336,7 @@ namespace QualaLix.ViewModel
 
         private bool CanToggleChannelExecute()
         {
-            return this.instrumentBase.Type != InstrumentType.Null;
+            return this.instrumentBase.Type != InstrumentType.None;
         }
 
         /// <summary>

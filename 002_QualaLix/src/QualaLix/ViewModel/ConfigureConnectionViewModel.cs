@@ -137,7 +137,7 @@ namespace QualaLix.ViewModel
                     isIpAdressMode = value;
                     // Switching between IP address and host name clears the found type, which
                     // disables UseDevice until the next ping.
-                    FoundType = Instrument.InstrumentType.UNKNOWN;
+                    FoundType = Instrument.InstrumentType.None;
                     RaisePropertyChanged("IsIpAddressMode");
                 }
             }
@@ -248,7 +248,7 @@ namespace QualaLix.ViewModel
 
                     // Reset before the search, so a reply that matches no known key reads as
                     // UNKNOWN and "None".
-                    FoundType = Instrument.InstrumentType.UNKNOWN;
+                    FoundType = Instrument.InstrumentType.None;
                     FoundName = "None";
                     FoundFullname = "None";
                     // Every type whose IdnKey appears in the reply overwrites the found fields.
@@ -299,7 +299,7 @@ namespace QualaLix.ViewModel
                 {
                     // Only the type and name are reset here. FoundFullname and the stored settings
                     // keep their earlier values.
-                    FoundType = Instrument.InstrumentType.UNKNOWN;
+                    FoundType = Instrument.InstrumentType.None;
                     FoundName = "";
                 }
             }
@@ -343,7 +343,7 @@ namespace QualaLix.ViewModel
         /// </summary>
         private bool CanUseDeviceExecute()
         {
-            return FoundType != Instrument.InstrumentType.UNKNOWN;
+            return FoundType != Instrument.InstrumentType.None;
         }
 
         public void Close()

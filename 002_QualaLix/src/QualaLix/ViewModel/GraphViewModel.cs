@@ -17,7 +17,6 @@ using OxyPlot.Series;
 using OxyPlot.Wpf;
 using Utility;
 using QualaLix.View;
-using MahApps.Metro.Controls.Dialogs;
 using Instrument;
 using MvvmDialogs.ViewModels;
 using MvvmDialogs;

@@ -57,7 +57,7 @@ namespace QualaLix.ViewModel
             }
             // The default selection is CH1. ChannelSelected indexes Channels[SelectedChannel - 1],
             // so at least one channel must exist.
-            SelectedChannel = ChannelNumber.CH1;
+            SelectedChannel = ChannelNumber.Channel1;
         }
         /// <summary>
         /// Power Supply Instrument - Not Connected - created from Settings.
@@ -126,19 +126,19 @@ namespace QualaLix.ViewModel
                         // are refreshed. Channels beyond CH4 are not mapped.
                         switch (((ChannelViewModel)sender).ChannelNumber)
                         {
-                            case ChannelNumber.CH1:
+                            case ChannelNumber.Channel1:
                                 RaisePropertyChanged("Channel1Message");
                                 RaisePropertyChanged("Channel1ShowMessage");
                                 break;
-                            case ChannelNumber.CH2:
+                            case ChannelNumber.Channel2:
                                 RaisePropertyChanged("Channel2Message");
                                 RaisePropertyChanged("Channel2ShowMessage");
                                 break;
-                            case ChannelNumber.CH3:
+                            case ChannelNumber.Channel3:
                                 RaisePropertyChanged("Channel3Message");
                                 RaisePropertyChanged("Channel3ShowMessage");
                                 break;
-                            case ChannelNumber.CH4:
+                            case ChannelNumber.Channel4:
                                 RaisePropertyChanged("Channel4Message");
                                 RaisePropertyChanged("Channel4ShowMessage");
                                 break;
@@ -213,7 +213,7 @@ namespace QualaLix.ViewModel
                     case "Connected":
                         if (instrumentBase.Connected)
                         {
-                            SelectedChannel = ChannelNumber.CH1;
+                            SelectedChannel = ChannelNumber.Channel1;
                             RaisePropertyChanged("SelectedChannel");
                             RaisePropertyChanged("Vset");
                             RaisePropertyChanged("Iset");
@@ -225,7 +225,7 @@ namespace QualaLix.ViewModel
                         }
                         else
                         {
-                            SelectedChannel = ChannelNumber.CH1;
+                            SelectedChannel = ChannelNumber.Channel1;
                             Port = "Not Connected";
                             Name = "None";
                             Fullname = "None";
@@ -883,10 +883,10 @@ namespace QualaLix.ViewModel
             {
                 switch (SelectedChannel)
                 {
-                    case ChannelNumber.CH1:
-                    case ChannelNumber.CH2:
-                    case ChannelNumber.CH3:
-                    case ChannelNumber.CH4:
+                    case ChannelNumber.Channel1:
+                    case ChannelNumber.Channel2:
+                    case ChannelNumber.Channel3:
+                    case ChannelNumber.Channel4:
                         // The four known channels use their own colour, and any other value shows
                         // grey.
                         return ChannelSelected.ChannelColor;

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Windows.Threading;
 using QualaLix.Model;
 using System.Collections.Generic;
-using QualaLix.Helpers;
 using System.Windows;
 using QualaLix.ViewModel;
 

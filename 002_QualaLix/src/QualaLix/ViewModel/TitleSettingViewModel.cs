@@ -56,12 +56,12 @@ namespace QualaLix.ViewModel
         }
 
         /// <summary>
-        /// Only the empty string disables Apply. A null title, the starting value, leaves Apply
-        /// enabled, and so does whitespace.
+        /// Only the empty string disables Apply, unless an empty title was allowed. A null title,
+        /// the starting value, leaves Apply enabled, and so does whitespace.
         /// </summary>
         private bool CanApplyTitleExecute()
         {
-            return this.newTitle != string.Empty;
+            return this.nullTitleIsOK || this.newTitle != string.Empty;
         }
 
         /// <summary>
@@ -88,9 +88,12 @@ namespace QualaLix.ViewModel
 
         #region interface implementations
 
-        public TitleSettingViewModel(bool isModal = true) 
+        private readonly bool nullTitleIsOK;
+
+        public TitleSettingViewModel(bool isModal = true, bool nullTitleIsOK = false) 
         {
             IsModal = isModal;
+            this.nullTitleIsOK = nullTitleIsOK;
         }
         #region IUserDialogViewModel implementation
 
