@@ -7,13 +7,16 @@ namespace QualaLix.Model
     {
         /// <summary>
         /// Writes only when the Debug constant is set, appending one line per call; the writer is
-        /// reopened each time, so no handle stays open between calls.
+        /// reopened each time, so no handle stays open between calls. The log folder is created
+        /// when it is missing.
         /// </summary>
         public static void DebugWrite(String message)
         {
            if (SydaNiaInstControlConstants.Debug)
            {
-               using (StreamWriter writer = new StreamWriter(@"C:\ProgramData\SydaNia\Test Bridge\Logs\DebugLog.xml", true))
+               string logFile = @"C:\ProgramData\SydaNia\Test Bridge\Logs\DebugLog.xml";
+               Directory.CreateDirectory(Path.GetDirectoryName(logFile));
+               using (StreamWriter writer = new StreamWriter(logFile, true))
                {
                    writer.WriteLine(message);
                }
