@@ -838,7 +838,7 @@ namespace QualaLix.ViewModel
                 Title = "Save sequence as ...",
                 Filter = "Test Bridge Sequence (.tbs)|*.tbs",
                 FileName = string.Format("{0}_Sequence.tbs", DateTime.Now.ToString("yyyyMMdd_HHmmss")),
-                CheckFileExists = true
+                CheckFileExists = false
             };
 
             if (save.Show(MainViewModel.Instance.Dialogs))
