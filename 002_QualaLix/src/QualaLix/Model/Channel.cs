@@ -592,7 +592,7 @@ namespace QualaLix.Model
         {
             SequenceFile file = new SequenceFile
             {
-                ParameterType = parameterType,
+                ParameterType = parameterType.ToString(),
                 RepeatCount = SequenceRepeatCount,
                 Steps = steps[parameterType]
             };
@@ -614,7 +614,7 @@ namespace QualaLix.Model
             {
                 file = (SequenceFile)new XmlSerializer(typeof(SequenceFile)).Deserialize(reader);
             }
-            List<StepBase> list = steps[file.ParameterType];
+            List<StepBase> list = steps[(SequenceParameterType)Enum.Parse(typeof(SequenceParameterType), file.ParameterType)];
             if (append)
             {
                 foreach (StepBase step in file.Steps)
@@ -681,7 +681,11 @@ namespace QualaLix.Model
     /// </summary>
     public class SequenceFile
     {
-        public SequenceParameterType ParameterType { get; set; }
+        /// <summary>
+        /// The SequenceParameterType name, written as XmlSerializer writes the enum. Kept as text
+        /// because reflecting the enum loads its WPF colour attributes.
+        /// </summary>
+        public string ParameterType { get; set; }
         public int RepeatCount { get; set; }
         public List<StepBase> Steps { get; set; }
     }

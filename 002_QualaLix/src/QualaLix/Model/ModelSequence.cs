@@ -1005,13 +1005,13 @@ namespace QualaLix.Model
         {
 
             // Before and at Delay the start level holds; after the rise the end level holds.
-            if (time <= Delay)
+            if (time / timeDivider <= Delay)
             {
                 return StartAmplitude;
             }
-            else if (time <= Delay+RiseTime)
+            else if (time / timeDivider <= Delay+RiseTime)
             {
-                return StartAmplitude + (EndAmplitude - StartAmplitude * time / RiseTime * timeDivider);
+                return StartAmplitude + (EndAmplitude - StartAmplitude) * (time / timeDivider - Delay) / RiseTime;
             }
             else
             {
@@ -1633,9 +1633,7 @@ namespace QualaLix.Model
             // gives 1 s.
             double constrainedStartPhase = (starPhase / 360d) * squarePeriod; //constrain start phase to this period in seconds
 
-            // The phase offset is added before dividing by timeDivider, unlike the period, which
-            // is not divided.
-            if (((time + constrainedStartPhase) / timeDivider % squarePeriod) < amplitude1Time)
+            if (((time / timeDivider + constrainedStartPhase) % squarePeriod) < amplitude1Time)
             {
                 return amplitude1;
             }
