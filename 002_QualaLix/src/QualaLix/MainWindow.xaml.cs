@@ -18,6 +18,8 @@ namespace QualaLix
             InitializeComponent();
 
             DataContext = MainViewModel.Instance;
+            // The start-up port scan is shown once the window is on screen.
+            Loaded += (sender, e) => MainViewModel.Instance.ShowPortChecker();
 
             DebugFileWrite.DebugWrite("\t<Step>MainWindow: End</Step>\n</MainWindow>");
         }

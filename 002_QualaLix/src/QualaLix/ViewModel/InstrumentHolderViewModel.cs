@@ -238,10 +238,7 @@ namespace QualaLix.ViewModel
                             RaisePropertyChanged("SoftKey1Unit");
                             RaisePropertyChanged("SoftKey2Label");
                             RaisePropertyChanged("SoftKey2Unit");
-                            // This loop always walks four channels, unlike the connected branch,
-                            // which uses Channels.Count. It fails if fewer than four channels
-                            // exist, and the outer catch then hides the remaining updates.
-                            for (int i = 0; i < 4; i++)
+                            for (int i = 0; i < instrumentBase.Channels.Count; i++)
                             {
                                 Channels[i].Channel = instrumentBase.Channels[i];
                             }
