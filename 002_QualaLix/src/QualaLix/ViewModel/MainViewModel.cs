@@ -464,7 +464,7 @@ namespace QualaLix.ViewModel
         /// </summary>
         public void CheckPortsOnStartUp()
         {
-            // TODO(lead): call TopLevelModel's port scan here; its method is on branch toplevel, not yet committed.
+            mainModel.CheckPorts();
         }
 
         /// <summary>
