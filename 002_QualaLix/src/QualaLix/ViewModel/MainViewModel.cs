@@ -85,7 +85,9 @@ namespace QualaLix.ViewModel
             {
                 SequenceModel sequenceModel = new SequenceModel(mainModel);
                 mainModel.SequenceModels.Add(sequenceModel);
-                Sequences.Add(new SequenceViewModel(mainModel, sequenceModel));
+                SequenceViewModel sequence = new SequenceViewModel(mainModel, sequenceModel);
+                sequence.PropertyChanged += Sequence_PropertyChanged;
+                Sequences.Add(sequence);
             }
             selectedSequence = Sequences.FirstOrDefault();
 
@@ -509,6 +511,17 @@ namespace QualaLix.ViewModel
                 case "SequenceJumpAllChannels":
                     JumpAllChannels(instrumentBase.SequenceJumpAllSequencesTime);
                     break;
+            }
+        }
+
+        /// <summary>
+        /// A pane raises SelectMe whenever the user works in it, and it becomes the selected pane.
+        /// </summary>
+        private void Sequence_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "SelectMe")
+            {
+                SelectedSequence = (SequenceViewModel)sender;
             }
         }
 
