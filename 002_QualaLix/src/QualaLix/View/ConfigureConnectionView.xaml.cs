@@ -7,7 +7,7 @@ namespace QualaLix.View
     /// <summary>
     /// Interaction logic for ConfigureConnectionView.xaml
     /// </summary>
-    public partial class ConfigureConnectionView : Window
+    public partial class ConfigureConnectionView : UserControl
     {
         public ConfigureConnectionView()
         {
