@@ -24,6 +24,7 @@ namespace OxyPlot.Wpf
         private readonly Image image = new Image { Stretch = Stretch.None };
         private IPlotController defaultController;
         private bool renderPending;
+        private bool updateDataPending;
 
         public PlotView()
         {
@@ -31,6 +32,8 @@ namespace OxyPlot.Wpf
             ClipToBounds = true;
             Child = image;
             SizeChanged += (s, e) => InvalidatePlot(false);
+            Loaded += (s, e) => Attach(Model);
+            Unloaded += (s, e) => Detach(Model);
         }
 
         public PlotModel Model
@@ -48,15 +51,30 @@ namespace OxyPlot.Wpf
         private static void OnModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var view = (PlotView)d;
-            if (e.OldValue != null)
-            {
-                ((IPlotModel)e.OldValue).AttachPlotView(null);
-            }
-            if (e.NewValue != null)
-            {
-                ((IPlotModel)e.NewValue).AttachPlotView(view);
-            }
+            view.Detach((PlotModel)e.OldValue);
+            view.Attach((PlotModel)e.NewValue);
             view.InvalidatePlot(true);
+        }
+
+        /// <summary>
+        /// A model is shown by one view at a time. A view made anew for the same model (for
+        /// example when a list re-creates its items) takes the model over from the old one.
+        /// </summary>
+        private void Attach(PlotModel model)
+        {
+            if (model != null && model.PlotView != this)
+            {
+                ((IPlotModel)model).AttachPlotView(null);
+                ((IPlotModel)model).AttachPlotView(this);
+            }
+        }
+
+        private void Detach(PlotModel model)
+        {
+            if (model != null && model.PlotView == this)
+            {
+                ((IPlotModel)model).AttachPlotView(null);
+            }
         }
 
         #region IPlotView
@@ -74,6 +92,7 @@ namespace OxyPlot.Wpf
         /// </summary>
         public void InvalidatePlot(bool updateData = true)
         {
+            updateDataPending |= updateData;
             if (renderPending)
             {
                 return;
@@ -93,9 +112,10 @@ namespace OxyPlot.Wpf
                 image.Source = null;
                 return;
             }
+            ((IPlotModel)model).Update(updateDataPending);
+            updateDataPending = false;
             using (var stream = new MemoryStream())
             {
-                // The exporter updates the model's data before drawing it.
                 new OxyPlot.SkiaSharp.PngExporter { Width = width, Height = height }.Export(model, stream);
                 stream.Position = 0;
                 var bitmap = new BitmapImage();
