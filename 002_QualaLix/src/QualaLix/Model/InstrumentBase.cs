@@ -969,8 +969,8 @@ namespace QualaLix.Model
                     {
                         command = string.Format(InstrumentSettings.SoftKeyTwo.Command, value);
                     }
+                    this.SendCommandNoLock(command, false);
                 }
-                this.SendCommandNoLock(command, false);
                 double sp = QuerySetSecondary(chanNum, ref changed);
                 if (changed)
                     Channels[chanNum - 1].SetSecondary = sp;
@@ -1339,9 +1339,9 @@ namespace QualaLix.Model
                     CmdExecutionError = esrstatus.CmdExecutionError;
                     CmdError = esrstatus.CmdError;
                     // An EXE or CME entry names the command that the ESR check followed.
-                    if (CmdExecutionError && command != "")
+                    if (CmdExecutionError && lastCommand != "")
                         AddMessageToESR("EXE " + lastCommand);
-                    if (CmdError && command != "")
+                    if (CmdError && lastCommand != "")
                         AddMessageToESR("CME " + lastCommand);
                     return esrstatus;
                 }
@@ -1597,14 +1597,14 @@ namespace QualaLix.Model
                             DebugQueue.Instance.Add(DebugQueue.DiagDebugType.Debug, DebugQueue.DiagSource.Instrument, "PollLoop", $"Serial Exception: {pastErrorMessage},Type: {ex.GetType()}");
                         }
                         CommsError = true;
-                        // A null port means the link was torn down, so the loop stops instead of
-                        // retrying.
-                        if (sp == null)
+                        // No serial port and no network client means the link was torn down, so
+                        // the loop stops instead of retrying.
+                        if (sp == null && client == null)
                         {
                             runningFlag = false;
                             CommsError = false;
                         }
-                        else
+                        else if (sp != null)
                         {
                             // Reopening may throw again. The inner catch sleeps for 50 ms and the
                             // loop retries on the next pass.
@@ -1657,12 +1657,12 @@ namespace QualaLix.Model
                             DebugQueue.Instance.Add(DebugQueue.DiagDebugType.Debug, DebugQueue.DiagSource.Instrument, "PollLoop", $"Serial IO Exception: {pastErrorMessage},Type: {ex.GetType()}");
                         }
                         CommsError = true;
-                        if (sp == null)
+                        if (sp == null && client == null)
                         {
                             runningFlag = false;
                             CommsError = false;
                         }
-                        else
+                        else if (sp != null)
                         {
                             sp.Open();
                             if (sp.IsOpen)
@@ -1896,7 +1896,7 @@ namespace QualaLix.Model
             {
                 // Only the first number-like text is kept, so a header or units are dropped before
                 // parsing.
-                reply = System.Text.RegularExpressions.Regex.Match(reply, @"[-+]?[0-9]*.?[0-9]+([eE][-+]?[0-9]+)?").Value;
+                reply = System.Text.RegularExpressions.Regex.Match(reply, @"[-+]?[0-9]*\.?[0-9]+([eE][-+]?[0-9]+)?").Value;
             }
             // A reply that cannot be parsed leaves the previous value and the change flag
             // untouched.
@@ -1983,7 +1983,7 @@ namespace QualaLix.Model
             }
             if (instrumentSettings.GetSecondaryRemoveText)
             {
-                reply = System.Text.RegularExpressions.Regex.Match(reply, @"[-+]?[0-9]*.?[0-9]+([eE][-+]?[0-9]+)?").Value;
+                reply = System.Text.RegularExpressions.Regex.Match(reply, @"[-+]?[0-9]*\.?[0-9]+([eE][-+]?[0-9]+)?").Value;
             }
             if (double.TryParse(reply, out double result))
             {
@@ -2027,7 +2027,7 @@ namespace QualaLix.Model
                         {
                             // Example: "12.5V" gives value "12.5" and units "V". This assumes the
                             // number comes first in the reply.
-                            value = System.Text.RegularExpressions.Regex.Match(reply, @"[-+]?[0-9]*.?[0-9]+([eE][-+]?[0-9]+)?").Value;
+                            value = System.Text.RegularExpressions.Regex.Match(reply, @"[-+]?[0-9]*\.?[0-9]+([eE][-+]?[0-9]+)?").Value;
                             unitString = reply.Substring(value.Length);
                         }
                         break;
@@ -2691,7 +2691,7 @@ namespace QualaLix.Model
             // command and the most recent secondary command. It stops once every kind that has
             // commands has been found. A kind with no steps is not waited for, so one command is
             // enough when only one kind is used.
-            for (int i = sequenceStepNo; i >= 0; i--)
+            for (int i = Math.Min(sequenceStepNo, actionList.Count - 1); i >= 0; i--)
             {
                 // Only action steps carry commands; repeat markers in the cue list are passed
                 // over.
