@@ -149,9 +149,10 @@ namespace InstrumentSimulator
         }
 
         /// <summary>
-        /// Carries out one command and returns its reply, or null for a command with no reply.
+        /// Carries out one command line, as if received, and returns its reply without "\r\n",
+        /// or null for a command with no reply.
         /// </summary>
-        private string Execute(string line)
+        public string Execute(string line)
         {
             string command = line.ToUpperInvariant();
             lock (stateLock)
