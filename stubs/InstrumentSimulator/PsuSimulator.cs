@@ -33,6 +33,7 @@ namespace InstrumentSimulator
         private const int CommandErrorBit = 32;
         private const int CvBit = 1;
         private const int CcBit = 2;
+        private const int MaxReceived = 10000;
 
         private readonly object stateLock = new object();
         private readonly double[] setVoltage = { 0.0, 0.0 };
@@ -44,7 +45,7 @@ namespace InstrumentSimulator
         private readonly List<TcpClient> clients = new List<TcpClient>();
 
         /// <summary>
-        /// Every non-blank command line received, in order, with its time.
+        /// The non-blank command lines received, in order, with their times (the latest 10000).
         /// </summary>
         public ConcurrentQueue<ReceivedCommand> Received { get; } = new ConcurrentQueue<ReceivedCommand>();
 
@@ -121,6 +122,10 @@ namespace InstrumentSimulator
                     if (line == "")
                         continue;
                     Received.Enqueue(new ReceivedCommand(DateTime.Now, line));
+                    // Only the latest commands are kept, so a long run does not grow without end.
+                    while (Received.Count > MaxReceived && Received.TryDequeue(out _))
+                    {
+                    }
                     if (Silent)
                         continue;
                     string reply = Execute(line);

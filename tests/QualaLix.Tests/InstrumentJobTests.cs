@@ -31,6 +31,9 @@ namespace QualaLix.Tests
 
         public InstrumentJobTests()
         {
+            // The poll loop paces its passes with thread-pool tasks. The test threads block on
+            // the pool, which the program's UI thread does not, so keep pool threads free.
+            ThreadPool.SetMinThreads(8, 8);
             sim.Start(0);
             inst.PropertyChanged += Holder_PropertyChanged;
         }
@@ -207,7 +210,7 @@ namespace QualaLix.Tests
             Assert.Equal(SydaNiaInstControlConstants.MAX_CHANNELS, inst.InstrumentSettings.NumChannels);
             Assert.Equal("-", inst.InstrumentSettings.SoftKeyOne.Label);
             Assert.All(inst.Channels, c => Assert.False(c.IsCV || c.IsOn));
-            Assert.Equal("LOCAL", sim.Received.Last().Command);
+            WaitFor(() => sim.Received.Last().Command == "LOCAL", "the disconnect command, last");
             int count = sim.Received.Count;
             Thread.Sleep(400);
             Assert.Equal(count, sim.Received.Count);
