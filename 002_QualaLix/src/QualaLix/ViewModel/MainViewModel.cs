@@ -213,58 +213,40 @@ namespace QualaLix.ViewModel
             SequenceViewModel pane = SelectedSequence;
             int stepCount = pane.Steps.Count;
             bool isEvent = pane.SelectedParameter == SequenceParameterType.EventPrimary || pane.SelectedParameter == SequenceParameterType.EventSecondary;
+            StepViewModelBase dialog = null;
             switch (SelectedStepType)
             {
                 case SequenceStepType.Step:
-                    new StepSettingViewModel(stepCount, true)
-                    {
-                        OnAppend = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnInsert = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnCloseRequest = sender => { sender.Close(); },
-                        IsEvent = isEvent,
-                        Name = "Step"
-                    }.Show(Dialogs);
+                    StepSettingViewModel step = new StepSettingViewModel(stepCount, true) { Name = "Step" };
+                    step.OnAppend = step.OnInsert = sender => AddSequenceStep(pane, sender, sender.StepParams);
+                    dialog = step;
                     break;
                 case SequenceStepType.Sine:
-                    new SineSettingViewModel(stepCount, true)
-                    {
-                        OnAppend = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnInsert = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnCloseRequest = sender => { sender.Close(); },
-                        IsEvent = isEvent,
-                        Name = "Step"
-                    }.Show(Dialogs);
+                    SineSettingViewModel sine = new SineSettingViewModel(stepCount, true) { Name = "Step" };
+                    sine.OnAppend = sine.OnInsert = sender => AddSequenceStep(pane, sender, sender.StepParams);
+                    dialog = sine;
                     break;
                 case SequenceStepType.Ramp:
-                    new RampSettingViewModel(stepCount, true)
-                    {
-                        OnAppend = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnInsert = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnCloseRequest = sender => { sender.Close(); },
-                        IsEvent = isEvent,
-                        Name = "Step"
-                    }.Show(Dialogs);
+                    RampSettingViewModel ramp = new RampSettingViewModel(stepCount, true) { Name = "Step" };
+                    ramp.OnAppend = ramp.OnInsert = sender => AddSequenceStep(pane, sender, sender.StepParams);
+                    dialog = ramp;
                     break;
                 case SequenceStepType.Saw:
-                    new SawSettingViewModel(stepCount, true)
-                    {
-                        OnAppend = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnInsert = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnCloseRequest = sender => { sender.Close(); },
-                        IsEvent = isEvent,
-                        Name = "Step"
-                    }.Show(Dialogs);
+                    SawSettingViewModel saw = new SawSettingViewModel(stepCount, true) { Name = "Step" };
+                    saw.OnAppend = saw.OnInsert = sender => AddSequenceStep(pane, sender, sender.StepParams);
+                    dialog = saw;
                     break;
                 case SequenceStepType.Square:
-                    new SquareSettingViewModel(stepCount, true)
-                    {
-                        OnAppend = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnInsert = sender => { AddSequenceStep(pane, sender.StepParams); sender.Close(); },
-                        OnCloseRequest = sender => { sender.Close(); },
-                        IsEvent = isEvent,
-                        Name = "Step"
-                    }.Show(Dialogs);
+                    SquareSettingViewModel square = new SquareSettingViewModel(stepCount, true) { Name = "Step" };
+                    square.OnAppend = square.OnInsert = sender => AddSequenceStep(pane, sender, sender.StepParams);
+                    dialog = square;
                     break;
+            }
+            if (dialog != null)
+            {
+                dialog.OnCloseRequest = sender => sender.Close();
+                dialog.IsEvent = isEvent;
+                dialog.Show(Dialogs);
             }
         }
 
@@ -737,11 +719,12 @@ namespace QualaLix.ViewModel
             }
         }
 
-        private void AddSequenceStep(SequenceViewModel pane, StepBase step)
+        private void AddSequenceStep(SequenceViewModel pane, StepViewModelBase dialog, StepBase step)
         {
             pane.Sequence.AddStep(step);
             // The pane reads its selection from the model, which now points at the new step.
             pane.SelectedStep = pane.Sequence.SelectedStep;
+            dialog.Close();
         }
         #endregion
     }
