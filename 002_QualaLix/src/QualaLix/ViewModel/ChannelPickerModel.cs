@@ -211,6 +211,7 @@ namespace QualaLix.ViewModel
         /// </summary>
         public void UpdateNames()
         {
+            int originalInst = selectedInst;
             for (int i = 0; i < instruments.Count && i < InstrumentNames.Count; i++)
             {
                 if (InstrumentNames[i] != instruments[i].Name)
@@ -218,6 +219,9 @@ namespace QualaLix.ViewModel
                     InstrumentNames[i] = instruments[i].Name;
                 }
             }
+            // Replacing the selected name makes a bound selector push -1 back, so the instrument
+            // that was selected is put back.
+            SelectedInst = originalInst;
             UpdateChannels();
             RaisePropertyChanged("MeasurementNames");
             RaisePropertyChanged("LegendText");
