@@ -1446,8 +1446,6 @@ namespace QualaLix.Model
             }
             Port = "Not Connected";
             Name = "None";
-            // Setting Type to NONE also raises Connected, which then reads false.
-            Type = InstrumentType.None;
             connectedPort.PortType = PortType.Usb; ;
             // Assigning the settings runs UpdateInstrument, which rebuilds the channel list when
             // the channel count differs.
@@ -1455,6 +1453,9 @@ namespace QualaLix.Model
             // The status flags are cleared so the ESR log does not keep trip states from the
             // disconnected instrument.
             this.ResetChannels();
+            // Setting Type to NONE also raises Connected, which then reads false. It comes after
+            // the settings, so listeners pick up the default settings and the rebuilt channels.
+            Type = InstrumentType.None;
             CommsError = false;
         }
 
