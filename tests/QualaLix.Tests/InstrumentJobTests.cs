@@ -204,7 +204,12 @@ namespace QualaLix.Tests
             sim.Execute("OP1 1");
             Connect(SimPort());
             WaitFor(() => inst.Channels[0].IsCV, "channel 1 in CV");
+            // The holder re-points its channels when Connected changes: by then the channels
+            // must be the rebuilt, cleared ones.
+            int channelsSeen = 0;
+            inst.PropertyChanged += (s, e) => { if (e.PropertyName == "Connected") channelsSeen = inst.Channels.Count; };
             inst.Disconnect();
+            Assert.Equal(SydaNiaInstControlConstants.MAX_CHANNELS, channelsSeen);
             Assert.False(inst.Connected);
             Assert.Equal("Not Connected", inst.Port);
             Assert.Equal(SydaNiaInstControlConstants.MAX_CHANNELS, inst.InstrumentSettings.NumChannels);
