@@ -5,6 +5,9 @@ using Xunit;
 
 namespace QualaLix.Tests
 {
+    // Shares instrument slot MAX_INST - 1 and the model's NewStepFlag with TopLevelModelTests, so
+    // the two classes do not run at once.
+    [Collection(nameof(TopLevelModel))]
     public class ChannelStepTests
     {
         private static StepStep Step(string name) => new StepStep { Name = name, EndAmplitude = 5, EndTime = 1 };

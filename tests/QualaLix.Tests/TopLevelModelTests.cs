@@ -7,6 +7,7 @@ using Xunit;
 
 namespace QualaLix.Tests
 {
+    [Collection(nameof(TopLevelModel))]
     public class TopLevelModelTests
     {
         private static TopLevelModel Model => TopLevelModel.Instance;
