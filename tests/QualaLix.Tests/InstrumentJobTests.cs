@@ -8,6 +8,7 @@ using System.Threading;
 using Instrument;
 using InstrumentSimulator;
 using QualaLix.Model;
+using QualaLix.ViewModel;
 using Xunit;
 
 namespace QualaLix.Tests
@@ -141,6 +142,32 @@ namespace QualaLix.Tests
             Assert.True(inst.SetOpAll(false));
             Assert.False(inst.Channels[0].IsOn || inst.Channels[1].IsOn);
             WaitFor(() => inst.Channels[0].PrimaryValue == 0 && inst.Channels[1].PrimaryValue == 0, "readings 0 with outputs off");
+        }
+
+        [Fact]
+        public void MenuDialogSendsTheShippedSoftKeysAndExamples()
+        {
+            Connect(SimPort());
+            // As the holder does on connect; the dialog starts on the holder's channel.
+            inst.SelectedChannel = ChannelNumber.Channel1;
+            // ShowHelp is set, so the holder's Menu opens the dialog with examples.
+            Assert.True(inst.InstrumentSettings.ShowHelp);
+            var menu = new OtherMenu2ViewModel(inst, ShowControls.Menu);
+            List<SoftKey> keys = ((SubMenu)menu.Items.Single()).OtherSettings;
+            SoftKey toggle = keys.Single(k => k.NumParams == 1), state = keys.Single(k => k.Query);
+            menu.SelectedItem = toggle;
+            menu.SelectedExample = toggle.ExampleList[0];
+            menu.SendExample.Execute(null);
+            Assert.Equal("1", sim.Execute("OP1?"));
+            menu.SelectedItem = state;
+            menu.SendCommand.Execute(null);
+            Assert.Equal("1", menu.Reply);
+
+            var settings = new OtherMenu2ViewModel(inst, ShowControls.Settings);
+            settings.SelectedItem = ((SubMenu)settings.Items.Single()).OtherSettings.Single();
+            settings.SendCommand.Execute(null);
+            WaitFor(() => sim.Received.Any(c => c.Command == "TRIPRST"), "the trip reset");
+            Assert.Equal("", settings.Reply);
         }
 
         [Fact]
