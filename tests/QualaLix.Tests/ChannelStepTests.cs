@@ -41,6 +41,14 @@ namespace QualaLix.Tests
                 Assert.Same(edited, model.Steps[1]);
                 inst.DeleteStep(0, SequenceParameterType.Primary, 0);
                 Assert.Equal(new[] { "1: C2", "2: B" }, model.Steps.Select(s => $"{s.Number}: {s.Name}"));
+
+                // With no step selected (the bound list deselects), Insert adds at the end.
+                model.SelectedStep = -1;
+                StepStep d = Step("D");
+                d.InsertStep = true;
+                model.AddStep(d);
+                Assert.Equal(2, model.SelectedStep);
+                Assert.Equal("3: D", $"{model.Steps[2].Number}: {model.Steps[2].Name}");
             }
             finally
             {

@@ -532,14 +532,15 @@ namespace QualaLix.Model
         }
 
         /// <summary>
-        /// Adds a step: inserted at selectedStep when the step's InsertStep is set, else appended.
+        /// Adds a step: inserted at selectedStep when the step's InsertStep is set and a step is
+        /// selected (selectedStep is not -1), else appended.
         /// </summary>
         /// <returns>The index of the new step.</returns>
         public int AddStep(SequenceParameterType parameterType, StepBase stepParams, int selectedStep)
         {
             List<StepBase> list = steps[parameterType];
             int index = list.Count;
-            if (stepParams.InsertStep)
+            if (stepParams.InsertStep && selectedStep >= 0)
                 index = selectedStep;
             list.Insert(index, stepParams);
             Renumber(list);

@@ -1453,7 +1453,7 @@ namespace QualaLix.Model
             // The status flags are cleared so the ESR log does not keep trip states from the
             // disconnected instrument.
             this.ResetChannels();
-            // Setting Type to NONE also raises Connected, which then reads false. It comes after
+            // Setting Type to None also raises Connected, which then reads false. It comes after
             // the settings, so listeners pick up the default settings and the rebuilt channels.
             Type = InstrumentType.None;
             CommsError = false;

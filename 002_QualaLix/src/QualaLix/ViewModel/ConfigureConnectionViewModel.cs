@@ -247,7 +247,7 @@ namespace QualaLix.ViewModel
                     LastReply = ethClient.QueryMessage(LastCommand);
 
                     // Reset before the search, so a reply that matches no known key reads as
-                    // UNKNOWN and "None".
+                    // type None and name "None".
                     FoundType = Instrument.InstrumentType.None;
                     FoundName = "None";
                     FoundFullname = "None";

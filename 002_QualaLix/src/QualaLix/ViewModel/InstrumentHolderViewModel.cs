@@ -218,6 +218,10 @@ namespace QualaLix.ViewModel
                             RaisePropertyChanged("Vset");
                             RaisePropertyChanged("Iset");
                             RaisePropertyChanged("HasSecondary");
+                            RaisePropertyChanged("SoftKey1Label");
+                            RaisePropertyChanged("SoftKey1Unit");
+                            RaisePropertyChanged("SoftKey2Label");
+                            RaisePropertyChanged("SoftKey2Unit");
                             for (int i = 0; i < instrumentBase.Channels.Count; i++)
                             {
                                 Channels[i].Channel = instrumentBase.Channels[i];
