@@ -48,7 +48,7 @@ namespace QualaLix.Tests
                 d.InsertStep = true;
                 model.AddStep(d);
                 Assert.Equal(2, model.SelectedStep);
-                Assert.Equal("3: D", $"{model.Steps[2].Number}: {model.Steps[2].Name}");
+                Assert.Equal(new[] { "1: C2", "2: B", "3: D" }, model.Steps.Select(s => $"{s.Number}: {s.Name}"));
             }
             finally
             {
