@@ -32,14 +32,14 @@ namespace Converters
                 if (this._enumType == value)
                     return;
 
-                // A nullable enum passes this check because it looks at the underlying type. The
-                // stored type is still the nullable one.
+                // A nullable enum is accepted, and its underlying enum type is stored, so its
+                // values can be listed.
                 var enumType = Nullable.GetUnderlyingType(value) ?? value;
 
                 if (enumType.IsEnum == false)
                     throw new ArgumentException("Type must be an Enum.");
 
-                this._enumType = value;
+                this._enumType = enumType;
             }
         }
 
