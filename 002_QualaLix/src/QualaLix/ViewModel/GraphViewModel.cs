@@ -448,11 +448,13 @@ namespace QualaLix.ViewModel
                         // name on the items.
                         line1.DataFieldX = TitleText;
                         // GetYAxisKey can change the axis units and can hide this channel. It
-                        // returns an empty key when both axes already have other units.
+                        // returns an empty key when both axes already have other units, and the
+                        // hidden channel is then left off the plot.
                         line1.YAxisKey = GetYAxisKey(chan);
 
                         line1.Color = ColorToOxyColor(chan.LineColor);
-                        VmPlotModel.Series.Add(line1);
+                        if (line1.YAxisKey != "")
+                            VmPlotModel.Series.Add(line1);
                     }
                 }
             }
@@ -545,7 +547,9 @@ namespace QualaLix.ViewModel
             LinearBarSeries histSeries = ReBuildHistogram(data, chan);
 
             xAxisNumber.Title = "Bin";
-            VmPlotModel.Series.Add(histSeries);
+            // An empty axis key means the channel was hidden, as for the line series.
+            if (histSeries.YAxisKey != "")
+                VmPlotModel.Series.Add(histSeries);
         }
 
         private LinearBarSeries ReBuildHistogram(List<TimePlotItem> data, ChannelPickerModel chan)
