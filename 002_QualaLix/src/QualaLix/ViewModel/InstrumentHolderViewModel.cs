@@ -1224,6 +1224,9 @@ namespace QualaLix.ViewModel
                             // point at the clicked entry at this moment.
                             PortNames[selectedPortIndex].InstrumentHolderId = -1;
                             PortNames[selectedPortIndex].IsConnected = false;
+                            // The freed port is let go, so a later pick cannot clean up a port
+                            // that another holder has claimed since.
+                            selectedPort = disconnectedPort;
                             UpdateSelected();
                             UpdateDisplay();
                             UpdateReadings();
