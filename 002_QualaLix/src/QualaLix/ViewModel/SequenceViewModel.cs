@@ -445,9 +445,9 @@ namespace QualaLix.ViewModel
         }
 
         /// <summary>
-        /// Copies the instrument names into the list that the view binds to. The list is assumed to
-        /// hold one entry per instrument: the constructor fills it with placeholders, and the loop
-        /// indexes it by instrument position.
+        /// Copies the instrument names into the list that the view binds to, one entry per
+        /// instrument by position: the constructor fills it with placeholders, and an instrument
+        /// added since gets its entry here.
         /// </summary>
         public void UpdateInstrumentNames()
         {
@@ -458,7 +458,9 @@ namespace QualaLix.ViewModel
             for (int i = 0; i < InstrumentsBase.Count; i++)
             {
                 var localInst = InstrumentsBase[i];
-                if (instrumentNames[i] != localInst.Name)
+                if (i >= instrumentNames.Count)
+                    instrumentNames.Add(localInst.Name);
+                else if (instrumentNames[i] != localInst.Name)
                     instrumentNames[i] = localInst.Name;
             }
             RaisePropertyChanged("InstrumentNames");
