@@ -117,6 +117,14 @@ namespace QualaLix.Tests
         }
 
         [Fact]
+        public void ConnectingThePortAloneTakesItsChannelCount()
+        {
+            inst.InstrumentSettings = TopLevelModel.Instance.GetDefaultInstrument();
+            inst.SetPortAndConnect(SimPort());
+            Assert.Equal(2, inst.Channels.Count);
+        }
+
+        [Fact]
         public void SetVoltageAndCurrentLimitAreReadBack()
         {
             Connect(SimPort());

@@ -1145,7 +1145,8 @@ namespace QualaLix.Model
             connectedPort.InstType = newPort.InstType;
             connectedPort.InstName = newPort.InstName;
             connectedPort.InstFullname = newPort.InstFullname;
-            connectedPort.InstSettings = newPort.InstSettings;
+            // Set through the property, so the channel list follows the port's channel count.
+            InstrumentSettings = newPort.InstSettings;
             connectedPort.Baud = newPort.Baud;
 
             // The port number is copied a second time here. Ethernet ports carry it through the
