@@ -3,6 +3,7 @@ using System.IO.Ports;
 using System.Linq;
 using Instrument;
 using QualaLix.Model;
+using QualaLix.ViewModel;
 using Xunit;
 
 namespace QualaLix.Tests
@@ -50,6 +51,16 @@ namespace QualaLix.Tests
             Assert.Equal("1.00", port.Firmware);
             Assert.Same(inst, port.InstSettings);
             lock (names) Assert.Contains("FlagPortsUpdated", names);
+        }
+
+        [Fact]
+        public void AddNetworkInstrumentWaitsForANewPingAfterTheAddressIsEdited()
+        {
+            // As a ping of 127.0.0.1 leaves the dialog (the ping itself shows errors through WPF).
+            var dialog = new ConfigureConnectionViewModel(Model) { AddressText = "127.0.0.1", FoundType = SimPsu2.Type };
+            Assert.True(dialog.UseDevice.CanExecute(null));
+            dialog.AddressText = "127.0.0.2";
+            Assert.False(dialog.UseDevice.CanExecute(null));
         }
 
         [Fact]

@@ -37,6 +37,8 @@ namespace QualaLix.ViewModel
         private string foundFullname;
         private Instrument.GenericInstrument foundInstSettings;
         private bool pingSuccess;
+        private string addressText;
+        private string hostName;
 
         public ConfigureConnectionViewModel(Model.TopLevelModel pMainModel)
         {
@@ -125,7 +127,20 @@ namespace QualaLix.ViewModel
             }
         }
 
-        public string AddressText { get; set; }
+        public string AddressText
+        {
+            get { return addressText; }
+            set
+            {
+                if (addressText != value)
+                {
+                    addressText = value;
+                    // An edited address, host name or port has not been checked, so UseDevice
+                    // waits for the next ping.
+                    FoundType = Instrument.InstrumentType.None;
+                }
+            }
+        }
 
         public bool IsIpAddressMode
         {
@@ -143,7 +158,19 @@ namespace QualaLix.ViewModel
             }
         }
 
-        public string HostName { get; set; }
+        public string HostName
+        {
+            get { return hostName; }
+            set
+            {
+                if (hostName != value)
+                {
+                    hostName = value;
+                    FoundType = Instrument.InstrumentType.None;
+                }
+            }
+        }
+
         /// <summary>
         /// This is the model's live collection. UseDeviceExecute raises a change for it after a
         /// device is added.
@@ -174,6 +201,7 @@ namespace QualaLix.ViewModel
                 if (portNumber != value)
                 {
                     portNumber = value;
+                    FoundType = Instrument.InstrumentType.None;
                     RaisePropertyChanged("PortNumber");
                 }
             }
