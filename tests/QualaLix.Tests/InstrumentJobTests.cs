@@ -233,6 +233,22 @@ namespace QualaLix.Tests
         }
 
         [Fact]
+        public void EventStepJumpWithNoCuesRestartsTheSequence()
+        {
+            sim.Execute("V1 2");
+            sim.Execute("OP1 1");
+            Connect(SimPort());
+            // Only an event step, so the cue list is empty; its reading is above the threshold.
+            AddSteps(SequenceParameterType.EventPrimary,
+                new StepStep { EndAmplitude = 1, EndTime = 10, SelectedCondition = EventCondition.GreaterThan, SelectedAction = EventAction.JumpToStep, JumpToStep = 1 });
+            inst.PrepareSequence();
+            inst.StartSequence();
+            DateTime start = inst.Channels[0].SequenceStartTime;
+            WaitFor(() => inst.Channels[0].SequenceStartTime > start, "the jump back to the start");
+            Assert.False(inst.CommsError);
+        }
+
+        [Fact]
         public void DisconnectReturnsToTheDefaultSettingsAndClearsTheChannels()
         {
             sim.Execute("V1 4");
