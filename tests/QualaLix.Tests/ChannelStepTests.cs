@@ -55,6 +55,12 @@ namespace QualaLix.Tests
                 model.DeleteSteps();
             }
             Assert.Empty(model.Steps);
+
+            // With the channel kept and no instrument selected, the repeat count reads 0 and a
+            // set is ignored.
+            model.SelectedInst = -1;
+            model.RepeatCount = 2;
+            Assert.Equal(0, model.RepeatCount);
         }
 
         [Fact]

@@ -299,9 +299,9 @@ namespace QualaLix.Model
         {
             get
             {
-                // Only the channel is checked, so a negative instrument index with a valid channel
-                // would index out of range.
-                if (selectedChannel >= 0)
+                // With no instrument in range, or no channel, the count reads 0 and a set is
+                // ignored.
+                if (selectedInst >= 0 && selectedInst < mainModel.InstrumentsBase.Count && selectedChannel >= 0)
                 {
                     return mainModel.InstrumentsBase[selectedInst].GetSequenceRepeatCount(selectedChannel);
                 }
@@ -309,7 +309,8 @@ namespace QualaLix.Model
             }
             set
             {
-                mainModel.InstrumentsBase[selectedInst].SetSequenceRepeatCount(selectedChannel, value);
+                if (selectedInst >= 0 && selectedInst < mainModel.InstrumentsBase.Count)
+                    mainModel.InstrumentsBase[selectedInst].SetSequenceRepeatCount(selectedChannel, value);
                 RaisePropertyChanged("RepeatCount");
             }
         }
