@@ -1160,6 +1160,9 @@ namespace QualaLix.ViewModel
         private void ResetZoomExecute()
         {
             VmPlotModel.ResetAllAxes();
+            // The data limits are only worked out when the model is updated, so it is updated
+            // here before they are read; otherwise they still hold the previous series.
+            ((IPlotModel)VmPlotModel).Update(true);
 
             foreach(var axis in VmPlotModel.Axes)
             {
