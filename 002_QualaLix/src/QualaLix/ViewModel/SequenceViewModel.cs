@@ -294,10 +294,14 @@ namespace QualaLix.ViewModel
                         selectedChannel >= 0 && 
                         selectedChannel < InstrumentsBase[selectedInst].Channels.Count)
                     { 
+                        // Removed first, as UpdateChannels may already have attached them through
+                        // SelectedChannel.
+                        ((INotifyPropertyChanged)InstrumentsBase[selectedInst].GetSteps(selectedChannel, sequenceParameter)).PropertyChanged -= Steps_Changed;
                         ((INotifyPropertyChanged)InstrumentsBase[selectedInst].GetSteps(selectedChannel, sequenceParameter)).PropertyChanged += Steps_Changed;
 
                         UpdateStepHandlers();
 
+                        InstrumentsBase[selectedInst].GetSteps(selectedChannel, sequenceParameter).CollectionChanged -= Steps_CollectionChanged;
                         InstrumentsBase[selectedInst].GetSteps(selectedChannel, sequenceParameter).CollectionChanged += Steps_CollectionChanged;
                     }
 
@@ -381,8 +385,14 @@ namespace QualaLix.ViewModel
                         
                     Sequence.SelectedChannel = value;
                     
-                    // Handlers are attached for the new channel's step list. Handlers on the
-                    // previous channel's list are not removed in this setter.
+                    // The previous channel's step list lets go of the handlers before they are
+                    // attached to the new channel's list.
+                    if (selectedInst >= 0 && oldValue >= 0 &&
+                        oldValue < InstrumentsBase[selectedInst].Channels.Count)
+                    {
+                        ((INotifyPropertyChanged)InstrumentsBase[selectedInst].GetSteps(oldValue, sequenceParameter)).PropertyChanged -= Steps_Changed;
+                        InstrumentsBase[selectedInst].GetSteps(oldValue, sequenceParameter).CollectionChanged -= Steps_CollectionChanged;
+                    }
                     if (selectedChannel >= 0 &&
                         selectedChannel < InstrumentsBase[selectedInst].Channels.Count)
                     { 
