@@ -1384,9 +1384,8 @@ namespace QualaLix.Model
         /// </summary>
         public override double StartAmplitude
         {
-            // This divides the phase by 360 rather than 180, so the same phase gives a different
-            // angle than in the sine step.
-            get { return offset + (amplitude * Math.Sin(((startPhase * Math.PI) / 360) + (2 * Math.PI))); }
+            // Taken as the waveform value at time 0, with a divider of 1.
+            get { return GetPoint(0, 1); }
         }
 
         #endregion
