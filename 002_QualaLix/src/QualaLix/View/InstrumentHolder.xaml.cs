@@ -27,6 +27,8 @@ namespace QualaLix.View
         {
             Window window = Window.GetWindow(controlExpander);
             {
+                // The handlers stay on the window, so a later Loaded does not add them again.
+                if (window != null) this.Loaded -= View1_Loaded;
                 // Add event handler for 'Window.LocationChanged'.
                 if (window != null) window.LocationChanged += (object sender2, EventArgs args) =>
                 {
