@@ -260,12 +260,13 @@ namespace QualaLix.ViewModel
             // Set before the query, so the ping result shows even if the query below fails.
             PingSuccess = pingable;
 
+            Model.EthernetClient ethClient = null;
             try
             {
                 if (pingable)
                 {
                     // Attempt to open instrument
-                    Model.EthernetClient ethClient = new Model.EthernetClient(500);
+                    ethClient = new Model.EthernetClient(500);
 
                     // open socket
                     ethClient.OpenSocket(addressToUse, PortNumber);
@@ -333,8 +334,9 @@ namespace QualaLix.ViewModel
             }
             catch (Exception ex)
             {
-                // Failures to open the socket or to query land here and are shown as an error.
-                // Found fields may already be partly updated.
+                // Failures to open the socket or to query land here and are shown as an error,
+                // after the socket is closed. Found fields may already be partly updated.
+                ethClient?.CloseSocket();
                 new MessageBoxViewModel("Comms error:\n   " + ex.Message + "\nCheck the port number", "Error") { Buttons = System.Windows.MessageBoxButton.OK, Image = System.Windows.MessageBoxImage.Error }.Show(MainViewModel.Instance.Dialogs);
             }
         }
