@@ -116,6 +116,8 @@ namespace QualaLix.ViewModel
 
         public void Close()
         {
+            // A closed dialog no longer follows the shared model.
+            Model.TopLevelModel.Instance.PropertyChanged -= Instance_PropertyChanged;
             if (DialogClosing != null)
             {
                 DialogClosing(this, new EventArgs());

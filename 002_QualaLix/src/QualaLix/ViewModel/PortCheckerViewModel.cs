@@ -23,8 +23,8 @@ namespace QualaLix.ViewModel
         {
             IsModal = isModal;
 
-            // The handler is attached to the singleton model and is not detached here, so the
-            // model keeps this instance referenced after the dialog closes.
+            // The handler is attached to the singleton model and detached in Close, so the model
+            // lets go of this instance once the dialog closes.
             TopLevelModel.Instance.PropertyChanged += Instance_PropertyChanged;
 
             startChecksTimer.Tick += StartChecksTimer_Tick;
@@ -87,6 +87,7 @@ namespace QualaLix.ViewModel
         /// </summary>
         public void Close()
         {
+            TopLevelModel.Instance.PropertyChanged -= Instance_PropertyChanged;
             //Raise the close event
             if (this.DialogClosing != null)
             {
