@@ -51,10 +51,9 @@ namespace QualaLix.Model
 
             // Until instrument settings arrive, four placeholder channels are created.
             // UpdateInstrument replaces them if the count differs.
-            for (int i = 1; i <= 4; i++)
+            for (int i = 1; i <= SydaNiaInstControlConstants.MAX_CHANNELS; i++)
             {
-                Channel chann = new Channel(i);
-                channels.Add(chann);
+                channels.Add(new Channel(i));
             }
         }
 
@@ -487,8 +486,7 @@ namespace QualaLix.Model
                 Channels.Clear();
                 for (int i = 1; i <= InstrumentSettings.NumChannels; i++)
                 {
-                    Channel chann = new Channel(i);
-                    channels.Add(chann);
+                    channels.Add(new Channel(i));
                 }
                 ForceUpdate();
             }
@@ -669,11 +667,11 @@ namespace QualaLix.Model
                     // again afterwards.
                     this.SendCommandNoLock(command, false);
                 }
-                double sp = QuerySetPrimary(chanNum, ref changed);
+                double setPoint = QuerySetPrimary(chanNum, ref changed);
                 // The returned value was already stored by QuerySetPrimary. This repeats it only
                 // on a change.
                 if(changed)
-                    Channels[chanNum - 1].SetPrimary = sp;
+                    Channels[chanNum - 1].SetPrimary = setPoint;
             }
             catch
             {
@@ -727,9 +725,9 @@ namespace QualaLix.Model
                     // kept. In the other branch, the header, the separator and one more trailing
                     // character are dropped from the length.
                     if (InstrumentSettings.SendChannel)
-                        rx = rx.Substring(rx.IndexOf(qParam ?? "") + qParam.Length + 1);
+                        rx = rx.Substring(rx.IndexOf(qParam) + qParam.Length + 1);
                     else
-                        rx = rx.Substring(rx.IndexOf(qParam ?? "") + qParam.Length + 1, rx.Length - qParam.Length - 2);
+                        rx = rx.Substring(rx.IndexOf(qParam) + qParam.Length + 1, rx.Length - qParam.Length - 2);
 
                     double r;
                     // A reply that cannot be parsed is stored as 0.0 and compared as such.
@@ -971,9 +969,9 @@ namespace QualaLix.Model
                     }
                     this.SendCommandNoLock(command, false);
                 }
-                double sp = QuerySetSecondary(chanNum, ref changed);
+                double setPoint = QuerySetSecondary(chanNum, ref changed);
                 if (changed)
-                    Channels[chanNum - 1].SetSecondary = sp;
+                    Channels[chanNum - 1].SetSecondary = setPoint;
             }
             catch
             {
@@ -1020,9 +1018,9 @@ namespace QualaLix.Model
                 if (value != "")
                 {
                     if (InstrumentSettings.SendChannel)
-                        value = value.Substring(value.IndexOf(qParam ?? "") + qParam.Length + 1);
+                        value = value.Substring(value.IndexOf(qParam) + qParam.Length + 1);
                     else
-                        value = value.Substring(value.IndexOf(qParam ?? "") + qParam.Length + 1, value.Length - qParam.Length - 2);
+                        value = value.Substring(value.IndexOf(qParam) + qParam.Length + 1, value.Length - qParam.Length - 2);
                     double r;
                     if (!double.TryParse(value, out r))
                     {
@@ -1436,7 +1434,7 @@ namespace QualaLix.Model
                 if (sp.IsOpen)
                 {
                     sp.Close();
-                };
+                }
                 sp.Dispose();
                 sp = null;
             }
@@ -1447,7 +1445,7 @@ namespace QualaLix.Model
             }
             Port = "Not Connected";
             Name = "None";
-            connectedPort.PortType = PortType.Usb; ;
+            connectedPort.PortType = PortType.Usb;
             // Assigning the settings runs UpdateInstrument, which rebuilds the channel list when
             // the channel count differs.
             this.InstrumentSettings = TopLevelModel.Instance.GetDefaultInstrument();
@@ -2298,18 +2296,18 @@ namespace QualaLix.Model
             for (int channelNo = 1; channelNo <= Channels.Count; channelNo++)
                 if (Channels[channelNo - 1].IsEnabled)
                 {
-                    var ch = false;
-                    QueryChannelIsOn(channelNo, null, ref ch);
-                    required |= ch;
-                    ch = false;
-                    QuerySetPrimary(channelNo, ref ch);
-                    required |= ch;
-                    ch = false;
+                    var changed = false;
+                    QueryChannelIsOn(channelNo, null, ref changed);
+                    required |= changed;
+                    changed = false;
+                    QuerySetPrimary(channelNo, ref changed);
+                    required |= changed;
+                    changed = false;
                     // The secondary and unit results do not feed required. Unit changes raise
                     // UpdateUnits themselves.
-                    QuerySetSecondary(channelNo, ref ch);
-                    QueryPrimaryUnits(channelNo, ref ch);
-                    QuerySecondaryUnits(channelNo, ref ch);
+                    QuerySetSecondary(channelNo, ref changed);
+                    QueryPrimaryUnits(channelNo, ref changed);
+                    QuerySecondaryUnits(channelNo, ref changed);
                 }
             // UpdateSelected is raised only when the output state or the primary set point
             // changed.
@@ -2556,8 +2554,7 @@ namespace QualaLix.Model
                                     DebugQueue.Instance.Add(DebugQueue.DiagDebugType.Debug, DebugQueue.DiagSource.Instrument, "HandleSequenceEvents", "TurnOffThisInstrument");
                                     break;
                                 case EventAction.JumpToStep:
-                                    double time = eventItem.JumpToTime ;
-                                    this.JumpToTime(channel, time, eventItem.JumpChannels);
+                                    this.JumpToTime(channel, eventItem.JumpToTime, eventItem.JumpChannels);
                                     DebugQueue.Instance.Add(DebugQueue.DiagDebugType.Debug, DebugQueue.DiagSource.Instrument, "HandleSequenceEvents", string.Format("JumpToStep,Current Step:{0},Current Step Time:{1}", useStep, stepEvents[useStep].StepTime));
                                     break;
                                 // TurnOffAll and StopSequence only raise notifications, leaving
@@ -2814,7 +2811,7 @@ namespace QualaLix.Model
                                         // the poll pace. Example: a 1 s rise from 0 to 10 gives
                                         // cues 0, 2.5, 5 and 7.5 at 0, 250, 500 and 750 ms, and
                                         // then the end value 10 at 1000 ms.
-                                        for (double time = 0; time < ((stepItem as RampStep).RiseTime * 1000); time += 250)
+                                        for (double time = 0; time < ((stepItem as RampStep).RiseTime * 1000); time += SydaNiaInstControlConstants.TIME_STEP)
                                         {
                                             lastValue = (stepItem as RampStep).StartAmplitude + ((stepItem as RampStep).EndAmplitude - (stepItem as RampStep).StartAmplitude) * time / ((stepItem as RampStep).RiseTime * 1000.0);
                                             AddCue(currentOffset + time, command, sendChannel, channel, lastValue, primary);
@@ -2827,7 +2824,7 @@ namespace QualaLix.Model
                                     case SequenceStepType.Saw:
                                         // Using <= includes the point at the full duration, so a 1
                                         // s saw yields five cues at 0, 250, 500, 750 and 1000 ms.
-                                        for (double time = 0; time <= (stepItem as SawStep).GetDuration() * 1000; time += 250)
+                                        for (double time = 0; time <= (stepItem as SawStep).GetDuration() * 1000; time += SydaNiaInstControlConstants.TIME_STEP)
                                         {
                                             lastValue = (stepItem as SawStep).GetPoint(time, 1000);
                                             AddCue(currentOffset + time, command, sendChannel, channel, lastValue, primary);
@@ -2835,7 +2832,7 @@ namespace QualaLix.Model
                                         currentOffset += (stepItem as SawStep).GetDuration() * 1000;
                                         break;
                                     case SequenceStepType.Sine:
-                                        for (double time = 0; time <= (stepItem as SineStep).GetDuration() * 1000; time += 250)
+                                        for (double time = 0; time <= (stepItem as SineStep).GetDuration() * 1000; time += SydaNiaInstControlConstants.TIME_STEP)
                                         {
                                             lastValue = (stepItem as SineStep).GetPoint(time, 1000);
                                             AddCue(currentOffset + time, command, sendChannel, channel, lastValue, primary);
@@ -2861,7 +2858,7 @@ namespace QualaLix.Model
                                         // than one every 250 ms.
                                         bool first = true;
                                         double last = 0;
-                                        for (double time = 0; time <= stepItem.GetDuration() * 1000; time += 250)
+                                        for (double time = 0; time <= stepItem.GetDuration() * 1000; time += SydaNiaInstControlConstants.TIME_STEP)
                                         {
                                             lastValue = stepItem.GetPoint(time, 1000);
                                             if (first)
@@ -2914,7 +2911,7 @@ namespace QualaLix.Model
                                             stepItem.SelectedAction, offset,
                                             stepItem.JumpChannels));
                                         currentOffset += (stepItem as RampStep).Delay * 1000;
-                                        for (double time = 0; time < ((stepItem as RampStep).RiseTime * 1000); time += 250)
+                                        for (double time = 0; time < ((stepItem as RampStep).RiseTime * 1000); time += SydaNiaInstControlConstants.TIME_STEP)
                                         {
                                             eventList.Add(new StepEvent(currentOffset + time, channel.Number, channelOutputType,
                                                 (stepItem as RampStep).StartAmplitude + ((stepItem as RampStep).EndAmplitude - (stepItem as RampStep).StartAmplitude) * time / ((stepItem as RampStep).RiseTime * 1000.0),
@@ -2932,7 +2929,7 @@ namespace QualaLix.Model
                                         currentOffset += (stepItem as RampStep).EndTime * 1000;
                                         break;
                                     case SequenceStepType.Saw:
-                                        for (double time = 0; time <= (stepItem as SawStep).GetDuration() * 1000; time += 250)
+                                        for (double time = 0; time <= (stepItem as SawStep).GetDuration() * 1000; time += SydaNiaInstControlConstants.TIME_STEP)
                                         {
                                             eventList.Add(new StepEvent(currentOffset + time, channel.Number, channelOutputType,
                                                 (stepItem as SawStep).GetPoint(time, 1000),
@@ -2943,7 +2940,7 @@ namespace QualaLix.Model
                                         currentOffset += (stepItem as SawStep).GetDuration() * 1000;
                                         break;
                                     case SequenceStepType.Sine:
-                                        for (double time = 0; time <= (stepItem as SineStep).GetDuration() * 1000; time += 250)
+                                        for (double time = 0; time <= (stepItem as SineStep).GetDuration() * 1000; time += SydaNiaInstControlConstants.TIME_STEP)
                                         {
                                             eventList.Add(new StepEvent(currentOffset + time, channel.Number, channelOutputType,
                                                 (stepItem as SineStep).GetPoint(time, 1000),
@@ -2981,7 +2978,7 @@ namespace QualaLix.Model
                                     case SequenceStepType.Square:
                                         bool first = true;
                                         double last = 0;
-                                        for (double time = 0; time <= stepItem.GetDuration() * 1000; time += 250)
+                                        for (double time = 0; time <= stepItem.GetDuration() * 1000; time += SydaNiaInstControlConstants.TIME_STEP)
                                         {
                                             lastValue = stepItem.GetPoint(time, 1000);
                                             if (first)
@@ -3086,13 +3083,13 @@ namespace QualaLix.Model
             }
             else
             {
-                var ticksNow = DateTime.Now;
+                var dateNow = DateTime.Now;
                 foreach (Channel channel in Channels)
                 {
                     // A resume keeps the time already elapsed when the sequence was paused.
                     // Example: started at 10:00:00, paused at 10:00:05 and resumed at 10:01:00,
                     // the start becomes 10:00:55, so 5 s have elapsed.
-                    channel.SequenceStartTime = ticksNow - (channel.SequencePauseTime - channel.SequenceStartTime);
+                    channel.SequenceStartTime = dateNow - (channel.SequencePauseTime - channel.SequenceStartTime);
                 }
                 this.pauseSequence = false;
             }
