@@ -347,11 +347,11 @@ namespace QualaLix.ViewModel
 
                     // If the selected channel is already used by another active sequence
                     // Ignore it.
-                    foreach(var sequence in mainModel.SequenceModels)
+                    foreach(var otherSequence in mainModel.SequenceModels)
                     {
-                        if(sequence.SelectedInst == selectedInst && 
-                            sequence.SelectedChannel == value &&
-                            sequence.SequenceID != this.sequence.SequenceID)
+                        if(otherSequence.SelectedInst == selectedInst && 
+                            otherSequence.SelectedChannel == value &&
+                            otherSequence.SequenceID != this.sequence.SequenceID)
                         {
                             replace = true;
                         }
@@ -873,7 +873,7 @@ namespace QualaLix.ViewModel
             switch (stepToEdit.StepType)
             {
                 case SequenceStepType.Step:
-                    var step = (StepStep)((StepStep)stepToEdit).Duplicate();
+                    var step = ((StepStep)stepToEdit).Duplicate();
                     new StepSettingViewModel(step, stepCount, true)
                     {
                         OnUpdate = (sender) =>
@@ -898,7 +898,7 @@ namespace QualaLix.ViewModel
                     }.Show(MainViewModel.Instance.Dialogs);
                     break;
                 case SequenceStepType.Sine:
-                    var sinStep = (SineStep)((SineStep)stepToEdit).Duplicate();
+                    var sinStep = ((SineStep)stepToEdit).Duplicate();
                     new SineSettingViewModel(sinStep, stepCount, true)
                     {
                         OnUpdate = (sender) =>
@@ -920,7 +920,7 @@ namespace QualaLix.ViewModel
                     }.Show(MainViewModel.Instance.Dialogs);
                     break;
                 case SequenceStepType.Ramp:
-                    var rampStep = (RampStep)((RampStep)stepToEdit).Duplicate();
+                    var rampStep = ((RampStep)stepToEdit).Duplicate();
                     new RampSettingViewModel(rampStep, stepCount, true)
                     {
                         OnUpdate = (sender) =>
@@ -942,7 +942,7 @@ namespace QualaLix.ViewModel
                     }.Show(MainViewModel.Instance.Dialogs);
                     break;
                 case SequenceStepType.Saw:
-                    var sawStep = (SawStep)((SawStep)stepToEdit).Duplicate();
+                    var sawStep = ((SawStep)stepToEdit).Duplicate();
                     new SawSettingViewModel(sawStep, stepCount, true)
                     {
                         OnUpdate = (sender) =>
@@ -964,7 +964,7 @@ namespace QualaLix.ViewModel
                     }.Show(MainViewModel.Instance.Dialogs);
                     break;
                 case SequenceStepType.Square:
-                    var squareStep = (SquareStep)((SquareStep)stepToEdit).Duplicate();
+                    var squareStep = ((SquareStep)stepToEdit).Duplicate();
                     new SquareSettingViewModel(squareStep, stepCount, true)
                     {
                         OnUpdate = (sender) =>
@@ -1129,8 +1129,7 @@ namespace QualaLix.ViewModel
             List<TimePlotItem> vals = new List<TimePlotItem> { };
             for (int i = 80; i < 600; i += 100)
             {
-                var j = i;
-                var i2 = 1 + j / 100;
+                var i2 = 1 + i / 100;
                 vals.Add(new TimePlotItem()
                 {
                     Time = timeNow.AddSeconds(i - 600),
