@@ -396,25 +396,25 @@ namespace QualaLix.ViewModel
             {
                 if (chan.PlotSelection == graphNumber)
                 {
-                    string TitleText = "";
+                    string dataFieldX = "";
 
                     switch (xAxisType)
                     {
                         case XAxisType.Date:
                         default:
-                            TitleText = "Time";
+                            dataFieldX = "Time";
                             break;
 
                         case XAxisType.ElapsedTime:
-                            TitleText = "ElapsedTime";
+                            dataFieldX = "ElapsedTime";
                             break;
 
                         case XAxisType.Point:
-                            TitleText = "Point";
+                            dataFieldX = "Point";
                             break;
 
                         case XAxisType.Histogram:
-                            TitleText = "Point";    // will be replaced, but it's a place holder
+                            dataFieldX = "Point";    // will be replaced, but it's a place holder
                             break;
                     }
 
@@ -429,7 +429,7 @@ namespace QualaLix.ViewModel
                     else
                     {
                         xAxisNumber.Title = "Points";
-                        LineSeries line1 = linesDictionary[(Lines)chan.PlotNumber];
+                        LineSeries lineSeries = linesDictionary[(Lines)chan.PlotNumber];
 
                         switch (xAxisType)
                         {
@@ -446,15 +446,15 @@ namespace QualaLix.ViewModel
                         // DataFieldX selects which property of each data item gives the x value
                         // ("Time", "ElapsedTime" or "Point"), so this string must match a property
                         // name on the items.
-                        line1.DataFieldX = TitleText;
+                        lineSeries.DataFieldX = dataFieldX;
                         // GetYAxisKey can change the axis units and can hide this channel. It
                         // returns an empty key when both axes already have other units, and the
                         // hidden channel is then left off the plot.
-                        line1.YAxisKey = GetYAxisKey(chan);
+                        lineSeries.YAxisKey = GetYAxisKey(chan);
 
-                        line1.Color = ColorToOxyColor(chan.LineColor);
-                        if (line1.YAxisKey != "")
-                            VmPlotModel.Series.Add(line1);
+                        lineSeries.Color = ColorToOxyColor(chan.LineColor);
+                        if (lineSeries.YAxisKey != "")
+                            VmPlotModel.Series.Add(lineSeries);
                     }
                 }
             }
@@ -639,12 +639,11 @@ namespace QualaLix.ViewModel
                 // This guard keeps a shorter list from being indexed past its end.
                 if (bin < points.Count)
                 {
-                    // Despite the name, this value is the lower edge of the bin, min + bin *
-                    // width, and not its centre. For example, min 2.0 and width 1.0 put bin 3 at
-                    // 5.0.
-                    double midPoint = binWidth * bin + min;
+                    // This value is the lower edge of the bin, min + bin * width, and not its
+                    // centre. For example, min 2.0 and width 1.0 put bin 3 at 5.0.
+                    double binStart = binWidth * bin + min;
 
-                    points[bin].Bin = midPoint;
+                    points[bin].Bin = binStart;
                     points[bin].Count = 0;
                 }
             }
@@ -655,28 +654,26 @@ namespace QualaLix.ViewModel
             // set up reasonable starting limits before we have any actual data
             if (timeData.Count == 0)
             {
-                // This local StartTime hides the StartTime property, so the empty-data limits
-                // below are based on the current time.
-                DateTime StartTime;
-                StartTime = DateTime.Now;
+                // With no data, the limits below are based on the current time.
+                DateTime now = DateTime.Now;
                 switch (xAxisType)
                 {
                     case XAxisType.Date:
-                        xAxisTime.Minimum = DateTimeAxis.ToDouble(StartTime.AddSeconds(-125D));
-                        xAxisTime.Maximum = DateTimeAxis.ToDouble(StartTime.AddSeconds(10D));
-                        xAxisTime.AbsoluteMinimum = DateTimeAxis.ToDouble(StartTime.AddSeconds(-125D));
+                        xAxisTime.Minimum = DateTimeAxis.ToDouble(now.AddSeconds(-125D));
+                        xAxisTime.Maximum = DateTimeAxis.ToDouble(now.AddSeconds(10D));
+                        xAxisTime.AbsoluteMinimum = DateTimeAxis.ToDouble(now.AddSeconds(-125D));
                         // AbsoluteMaximum is set to now here and not now + 10 s as in the
                         // constructor, so with no data the view can't pan past the present.
-                        xAxisTime.AbsoluteMaximum = DateTimeAxis.ToDouble(StartTime);
+                        xAxisTime.AbsoluteMaximum = DateTimeAxis.ToDouble(now);
                         break;
 
                     case XAxisType.ElapsedTime:
                         // In elapsed-time mode the time axis starts at midnight of today and shows
                         // 120 s, because elapsed values are plotted as times of day counted from
                         // midnight.
-                        xAxisTime.Minimum = DateTimeAxis.ToDouble(StartTime.Date);
-                        xAxisTime.Maximum = DateTimeAxis.ToDouble(StartTime.Date.AddSeconds(120));
-                        xAxisTime.AbsoluteMinimum = DateTimeAxis.ToDouble(StartTime.Date);
+                        xAxisTime.Minimum = DateTimeAxis.ToDouble(now.Date);
+                        xAxisTime.Maximum = DateTimeAxis.ToDouble(now.Date.AddSeconds(120));
+                        xAxisTime.AbsoluteMinimum = DateTimeAxis.ToDouble(now.Date);
                         break;
 
                     case XAxisType.Point:
