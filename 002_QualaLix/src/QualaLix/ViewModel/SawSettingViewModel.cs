@@ -42,10 +42,10 @@ namespace QualaLix.ViewModel
         /// Edit mode wraps the caller's SawStep without copying it. NumCycles is raised as stored,
         /// not recomputed.
         /// </summary>
-        public SawSettingViewModel(SawStep stepStep, int jumpToStepMax,  bool isModal = true) :base(isModal)
+        public SawSettingViewModel(SawStep sawStep, int jumpToStepMax,  bool isModal = true) :base(isModal)
         {
             JumpToStepMax = jumpToStepMax;
-            stepParams = stepStep;
+            stepParams = sawStep;
             IsEdit = true;
             RaisePropertyChanged(nameof(IsEdit));
             RaisePropertyChanged(nameof(IsNotEdit));

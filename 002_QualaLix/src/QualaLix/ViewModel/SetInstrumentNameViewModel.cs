@@ -11,7 +11,7 @@ namespace QualaLix.ViewModel
     /// </summary>
     public class SetInstrumentNameViewModel : ObservableObject, IUserDialogViewModel
     {
-        string setpoint;
+        string newName;
         string labelText;
         string fullName;
 
@@ -31,13 +31,13 @@ namespace QualaLix.ViewModel
         }
 
         /// <summary>
-        /// NewName is backed by the setpoint field. Neither setter raises change notifications, so
+        /// NewName is backed by the newName field. Neither setter raises change notifications, so
         /// values should be set before the view binds.
         /// </summary>
         public string NewName
         {
-            get => setpoint;
-            set =>  this.setpoint = value;
+            get => newName;
+            set =>  this.newName = value;
         }
 
         public string LabelText

@@ -42,10 +42,10 @@ namespace QualaLix.ViewModel
         /// Edit mode wraps the caller's SineStep without copying it. NumCycles is raised as stored,
         /// not recomputed.
         /// </summary>
-        public SineSettingViewModel(SineStep stepStep, int jumpToStepMax,  bool isModal = true) :base(isModal)
+        public SineSettingViewModel(SineStep sineStep, int jumpToStepMax,  bool isModal = true) :base(isModal)
         {
             JumpToStepMax = jumpToStepMax;
-            stepParams = stepStep;
+            stepParams = sineStep;
             IsEdit = true;
             RaisePropertyChanged(nameof(IsEdit));
             RaisePropertyChanged(nameof(IsNotEdit));

@@ -42,10 +42,10 @@ namespace QualaLix.ViewModel
         /// Edit mode wraps the caller's SquareStep without copying it. NumCycles is recomputed
         /// before the notifications so the first binding read is current.
         /// </summary>
-        public SquareSettingViewModel(SquareStep stepStep, int jumpToStepMax,  bool isModal = true) :base(isModal)
+        public SquareSettingViewModel(SquareStep squareStep, int jumpToStepMax,  bool isModal = true) :base(isModal)
         {
             JumpToStepMax = jumpToStepMax;
-            stepParams = stepStep;
+            stepParams = squareStep;
             IsEdit = true;
             // A stored NumCycles may not match the three times, so it is derived from them here.
             UpdateNumCycles();
