@@ -15,7 +15,7 @@ namespace QualaLix.View
         public InstrumentHolder(Model.InstrumentBase instrumentBase)
         {
             InitializeComponent();
-            this.Loaded += View1_Loaded;
+            this.Loaded += InstrumentHolder_Loaded;
         }
 
         /// <summary>
@@ -23,12 +23,12 @@ namespace QualaLix.View
         /// and does not follow this one, so each move or resize nudges its offset to force
         /// re-placement.
         /// </summary>
-        private void View1_Loaded(object sender, RoutedEventArgs e)
+        private void InstrumentHolder_Loaded(object sender, RoutedEventArgs e)
         {
             Window window = Window.GetWindow(controlExpander);
             {
                 // The handlers stay on the window, so a later Loaded does not add them again.
-                if (window != null) this.Loaded -= View1_Loaded;
+                if (window != null) this.Loaded -= InstrumentHolder_Loaded;
                 // Add event handler for 'Window.LocationChanged'.
                 if (window != null) window.LocationChanged += (object sender2, EventArgs args) =>
                 {

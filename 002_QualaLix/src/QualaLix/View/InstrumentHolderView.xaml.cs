@@ -17,7 +17,7 @@ namespace QualaLix.View
         public InstrumentHolderView()
         {
             InitializeComponent();
-            this.Loaded += View1_Loaded;
+            this.Loaded += InstrumentHolderView_Loaded;
         }
 
         /// <summary>
@@ -25,12 +25,12 @@ namespace QualaLix.View
         /// handler is attached. A popup sits in its own window and does not follow its owner, so
         /// each move or resize nudges the offset to force WPF to re-place it.
         /// </summary>
-        private void View1_Loaded(object sender, RoutedEventArgs e)
+        private void InstrumentHolderView_Loaded(object sender, RoutedEventArgs e)
         {
             Window window = Window.GetWindow(controlExpander);
             {
                 // The handlers stay on the window, so a later Loaded does not add them again.
-                if (window != null) this.Loaded -= View1_Loaded;
+                if (window != null) this.Loaded -= InstrumentHolderView_Loaded;
                 // Add event handler for 'Window.LocationChanged'.
                 if (window != null) window.LocationChanged += (object sender2, EventArgs args) =>
                     {
