@@ -46,7 +46,7 @@ namespace QualaLix.Model
             // The decade is taken before the NaN and infinity checks, so for NaN, infinity or zero
             // it holds NaN or negative infinity, but those cases return before the switch reads
             // it.
-            Double decade = (double)Math.Floor(Math.Log10(Math.Abs(d)));
+            Double decade = Math.Floor(Math.Log10(Math.Abs(d)));
 
             if (Double.IsNaN(d))
                 return "NaN";

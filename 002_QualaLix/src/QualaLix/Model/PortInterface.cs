@@ -282,7 +282,7 @@ namespace QualaLix.Model
             // Sends a bare line ending, then drops whatever is already buffered; the read result
             // is discarded.
             sp.Write("\r\n");
-            string textAsciiEncoded2 = sp.ReadExisting();
+            sp.ReadExisting();
         }
     }
 

@@ -28,7 +28,7 @@ namespace QualaLix.ViewModel
         public string JumpToStepToolTip
         {
             // The lower bound is always 1; the upper bound comes from the clamped JumpToStepMax.
-            get => $"Step number ({1} to {JumpToStepMax})\r\nJumps to the start of the step.";
+            get => $"Step number (1 to {JumpToStepMax})\r\nJumps to the start of the step.";
         }
       
         public bool IsEdit
